@@ -54,7 +54,7 @@ public sealed partial class MainPage : Page
         Unloaded += (_, _) => window.StageChanged -= NativeStageChanged;
         FooterNote.Text = preview ? "DESIGN PREVIEW · NO SYSTEM CHANGES" : "BRANERO CONTROL SYSTEM · WINDOWS";
 
-        if (options.Mode == InstallerMode.Uninstall)
+        if (options.Mode == InstallerMode.InteractiveUninstall)
         {
             ShowUninstall();
             return;
@@ -77,6 +77,7 @@ public sealed partial class MainPage : Page
             ReadyHeading.Text = "Branero is up to date.";
         }
         ShowStep(0);
+        if (options.Mode == InstallerMode.PassiveUpdate && !preview) Loaded += async (_, _) => await BeginInstallAsync();
     }
 
     public void ShowRunningDialogPreview()
@@ -225,7 +226,7 @@ public sealed partial class MainPage : Page
 
     private async void PrimaryButton_Click(object sender, RoutedEventArgs e)
     {
-        if (_options.Mode == InstallerMode.Uninstall)
+        if (_options.Mode == InstallerMode.InteractiveUninstall)
         {
             if (_uninstallDone) Application.Current.Exit();
             else await BeginUninstallAsync();
@@ -257,7 +258,7 @@ public sealed partial class MainPage : Page
 
     private void BackButton_Click(object sender, RoutedEventArgs e)
     {
-        if (_options.Mode == InstallerMode.Uninstall && _appRemoved)
+        if (_options.Mode == InstallerMode.InteractiveUninstall && _appRemoved)
         {
             Application.Current.Exit();
             return;

@@ -68,7 +68,7 @@ internal static class InstallerRunner
                 Verb = "runas",
                 WorkingDirectory = directory,
                 Arguments = NsisArguments.ForInstallCommandLine(options, runningSetup, window, existingInstall),
-                WindowStyle = options.Mode == InstallerMode.Install && !options.SilentRequested
+                WindowStyle = options.Mode == InstallerMode.InteractiveInstall && !options.SilentRequested
                     ? ProcessWindowStyle.Normal
                     : ProcessWindowStyle.Hidden
             });
