@@ -71,12 +71,12 @@ public sealed record InstallerOptions(
             .Substring(3);
 
         // Windows preserves the caller's exact characters after /D=, so the
-        // rest of the raw command line is taken as the path.
+        // rest of the raw command line, up to any /ARGS token, is taken as the path.
         if (installDirectory is not null && rawCommandLine is not null)
         {
             var match = Regex.Match(
                 rawCommandLine,
-                @"(?:^|\s)/D=(.*)$",
+                @"(?:^|\s)/D=(.*?)(?:\s+/ARGS(?:\s.*)?)?$",
                 RegexOptions.IgnoreCase);
             if (match.Success)
             {

@@ -53,6 +53,17 @@ public class InstallerOptionsTests
     }
 
     [Fact]
+    public void Parse_ends_the_raw_install_folder_at_ARGS()
+    {
+        var options = InstallerOptions.Parse(
+            ["/D=C:\\Program", "Files\\Branero", "/ARGS", "--open"],
+            "\"C:\\Temp\\BraneroSetup.exe\" /D=C:\\Program Files\\Branero /ARGS --open");
+
+        Assert.Equal("C:\\Program Files\\Branero", options.InstallDirectory);
+        Assert.Equal(["--open"], options.RelaunchArguments);
+    }
+
+    [Fact]
     public void Parse_reads_uninstall_with_local_data_deletion()
     {
         var options = InstallerOptions.Parse(["--uninstall", "/S", "--delete-local-data"]);
