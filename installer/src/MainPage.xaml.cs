@@ -483,8 +483,8 @@ public sealed partial class MainPage : Page
             if (control.IsTabStop) _backgroundTabStops.Add(control);
             if (control.IsEnabled) _backgroundEnabledControls.Add(control);
         }
-        for (var i = 0; i < Microsoft.UI.Xaml.Media.VisualTreeHelper.GetChildrenCount(root); i++)
-            RememberBackgroundTabStops(Microsoft.UI.Xaml.Media.VisualTreeHelper.GetChild(root, i));
+        for (var i = 0; i < VisualTreeHelper.GetChildrenCount(root); i++)
+            RememberBackgroundTabStops(VisualTreeHelper.GetChild(root, i));
     }
 
     private async Task<bool> OpenInstalledAppAsync()
@@ -561,8 +561,8 @@ public sealed partial class MainPage : Page
     {
         if (root is TextBlock text) text.Foreground = foreground;
         if (root is Border border) border.Background = background;
-        for (var i = 0; i < Microsoft.UI.Xaml.Media.VisualTreeHelper.GetChildrenCount(root); i++)
-            RecolorText(Microsoft.UI.Xaml.Media.VisualTreeHelper.GetChild(root, i), foreground, background);
+        for (var i = 0; i < VisualTreeHelper.GetChildrenCount(root); i++)
+            RecolorText(VisualTreeHelper.GetChild(root, i), foreground, background);
     }
 
     private void FloorTab_Click(object sender, RoutedEventArgs e) => TourPreview.ShowSlide(0);
