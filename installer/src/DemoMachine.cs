@@ -8,7 +8,7 @@ namespace PelmeRio;
 public sealed class DemoMachine(string name, int rpm, int counter, string status, int index) : INotifyPropertyChanged
 {
     // From this tick on Machine 3 is at fault, as TourPreview's counts show.
-    private const int FaultTick = 9;
+    internal const int FaultTick = 9;
     private const int FaultingMachine = 2;
     private int _tick;
 

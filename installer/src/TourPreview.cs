@@ -105,7 +105,7 @@ namespace PelmeRio
                 machine.Update(tick);
             }
 
-            bool faulted = tick >= 9;
+            bool faulted = tick >= DemoMachine.FaultTick;
             RunningCount.Text = faulted ? "3" : "4";
             FaultCount.Text = faulted ? "1" : "0";
             FaultAlert.Visibility = faulted ? Visibility.Visible : Visibility.Collapsed;
